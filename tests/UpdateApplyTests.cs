@@ -14,8 +14,13 @@ public sealed class UpdateApplyTests : IDisposable
     readonly string _install;
 
     // The update cache lives under LocalApplicationData, which follows XDG_DATA_HOME here; it is
-    // pointed away from the user's profile before UpdateService is first touched.
-    static UpdateApplyTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    // pointed away from the user's profile before UpdateService is first touched. The folder must
+    // exist, or LocalApplicationData is empty and the cache becomes relative.
+    static UpdateApplyTests()
+    {
+        Directory.CreateDirectory(DataHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    }
 
     public UpdateApplyTests()
     {
