@@ -9,7 +9,7 @@ internal static class UpdateService {
     internal sealed record SignedManifest(string Payload, string Signature);
     internal sealed record Manifest(string Version, List<FileEntry> Files);
     internal sealed record FileEntry(string Path, string Sha256, long Size);
-    const string Root = "https://downloads.example/downloads/windows/";
+    static readonly string Root = Environment.GetEnvironmentVariable("DORRIDEX_UPDATE_ROOT") ?? "https://downloads.example/downloads/windows/";
     static readonly string Cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorriDex", "Updates");
     static readonly string Pending = Path.Combine(Cache, "pending.json");
     static readonly SemaphoreSlim Gate = new(1);
