@@ -9,6 +9,8 @@ public sealed class UpdateApplyTests : IDisposable
 {
     static readonly string DataHome = Path.Combine(Path.GetTempPath(), "msg-update-tests-" + Guid.NewGuid().ToString("N"));
     static readonly string Cache = Path.Combine(DataHome, "DorriDex", "Updates");
+    const string Version = "2.0.0.0";
+    static readonly string Stage = Path.Combine(Cache, Version);
     readonly string _work = Path.Combine(Path.GetTempPath(), "msg-update-work-" + Guid.NewGuid().ToString("N"));
     readonly string _install;
 
@@ -44,8 +46,8 @@ public sealed class UpdateApplyTests : IDisposable
         File.WriteAllText(full, content);
     }
 
-    static void Pending(string version, params UpdateService.FileEntry[] files) =>
-        File.WriteAllText(Path.Combine(Cache, "pending.json"), JsonSerializer.Serialize(new UpdateService.Manifest(version, files.ToList())));
+    static void Pending(params UpdateService.FileEntry[] files) =>
+        File.WriteAllText(Path.Combine(Cache, "pending.json"), JsonSerializer.Serialize(new UpdateService.Manifest(Version, files.ToList())));
 
     // The restart is started without waiting for it, so its record is awaited here.
     string Started()
@@ -60,10 +62,9 @@ public sealed class UpdateApplyTests : IDisposable
     {
         Write(_install, "app.dll", "old");
         Write(_install, "same.txt", "same");
-        var stage = Path.Combine(Cache, "2.0.0.0");
-        Write(stage, "app.dll", "new");
-        Write(stage, "lang/ru.txt", "added");
-        Pending("2.0.0.0", Entry("app.dll", "new"), Entry("lang/ru.txt", "added"), Entry("same.txt", "same"));
+        Write(Stage, "app.dll", "new");
+        Write(Stage, "lang/ru.txt", "added");
+        Pending(Entry("app.dll", "new"), Entry("lang/ru.txt", "added"), Entry("same.txt", "same"));
 
         UpdateService.Apply(_install, int.MaxValue, background: true);
 
@@ -71,7 +72,7 @@ public sealed class UpdateApplyTests : IDisposable
         Assert.Equal("added", File.ReadAllText(Path.Combine(_install, "lang", "ru.txt")));
         Assert.Equal("same", File.ReadAllText(Path.Combine(_install, "same.txt")));
         Assert.False(File.Exists(Path.Combine(Cache, "pending.json")));
-        Assert.Equal("2.0.0.0", JsonSerializer.Deserialize<UpdateService.Manifest>(File.ReadAllText(Path.Combine(Cache, "applied.json")))!.Version);
+        Assert.Equal(Version, JsonSerializer.Deserialize<UpdateService.Manifest>(File.ReadAllText(Path.Combine(Cache, "applied.json")))!.Version);
         Assert.Equal("--background", Started());
     }
 
@@ -82,12 +83,11 @@ public sealed class UpdateApplyTests : IDisposable
     public void RefusedUpdateLeavesInstallUntouched(string fault)
     {
         Write(_install, "app.dll", "old");
-        var stage = Path.Combine(Cache, "2.0.0.0");
-        Write(stage, "lang/ru.txt", "added");
-        if (fault == "hash") Write(stage, "app.dll", "tampered");
+        Write(Stage, "lang/ru.txt", "added");
+        if (fault == "hash") Write(Stage, "app.dll", "tampered");
         var path = fault == "climbs" ? "lang/../app.dll" : "app.dll";
-        if (fault == "climbs") Write(stage, "app.dll", "new");
-        Pending("2.0.0.0", Entry("lang/ru.txt", "added"), Entry(path, "new"));
+        if (fault == "climbs") Write(Stage, "app.dll", "new");
+        Pending(Entry("lang/ru.txt", "added"), Entry(path, "new"));
 
         UpdateService.Apply(_install, int.MaxValue);
 
