@@ -56,8 +56,8 @@ while (true)
         else if (rest.StartsWith(version + "/", StringComparison.Ordinal) &&
                  files.TryGetValue(Uri.UnescapeDataString(rest[(version.Length + 1)..]), out var local))
             body = File.ReadAllBytes(local);
-        Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url} {(body is null ? 404 : 200)}");
         context.Response.StatusCode = body is null ? 404 : 200;
+        Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url} {context.Response.StatusCode}");
         if (body is not null) await context.Response.OutputStream.WriteAsync(body);
         context.Response.Close();
     }
