@@ -16,6 +16,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private string _password = "";
     private string _newMessage = "";
     private bool _isAuthenticated;
+    private bool _isSending;
+    private int _messagesLoad;
     private ChatDto? _selectedChat;
 
     public ObservableCollection<ChatDto> Chats { get; } = new();
@@ -37,8 +39,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         get => _selectedChat;
         // Loading starts only when the selection actually changes to a non-null chat. It is
-        // fire-and-forget, so a slower earlier load can finish after a later one and overwrite
-        // Messages.
+        // fire-and-forget; only the latest load fills Messages.
         set { if (Set(ref _selectedChat, value) && value is not null) _ = LoadMessagesAsync(); }
     }
 
@@ -76,9 +77,11 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private async Task LoadMessagesAsync()
     {
         if (SelectedChat is null) return;
+        int load = ++_messagesLoad;
         try
         {
             var messages = await _api.GetMessagesAsync(SelectedChat.Id);
+            if (load != _messagesLoad) return;
             Messages.Clear();
             // The server list is reversed here so the chat shows oldest first; this relies on the
             // server returning newest first.
@@ -89,15 +92,20 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     private async Task SendMessageAsync()
     {
-        if (SelectedChat is null || string.IsNullOrWhiteSpace(NewMessage)) return;
+        if (_isSending || SelectedChat is null || string.IsNullOrWhiteSpace(NewMessage)) return;
+        _isSending = true;
+        int load = _messagesLoad;
         try
         {
-            // The message returned by the server is appended only after the send succeeds. On
-            // failure NewMessage is kept, so the text is not lost.
-            Messages.Add(await _api.SendMessageAsync(SelectedChat.Id, NewMessage.Trim()));
+            // The message returned by the server is appended only after the send succeeds, and
+            // only while Messages still shows the chat it was sent to. On failure NewMessage is
+            // kept, so the text is not lost.
+            MessageDto sent = await _api.SendMessageAsync(SelectedChat.Id, NewMessage.Trim());
+            if (load == _messagesLoad) Messages.Add(sent);
             NewMessage = "";
         }
         catch (Exception exception) { Error(exception); }
+        finally { _isSending = false; }
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
