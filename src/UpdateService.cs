@@ -112,13 +112,13 @@ internal static class UpdateService {
         // ArgumentException means the process is already gone; a process still alive after 60
         // seconds aborts the update.
         try { using var parent = Process.GetProcessById(parentPid); if(!parent.WaitForExit(60000)) throw new IOException("Application still running"); } catch(ArgumentException) {}
-        var m = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(Pending))!;
-        var stage = Path.Combine(Cache, m.Version);
+        var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(Pending))!;
+        var stage = Path.Combine(Cache, manifest.Version);
         var backup = Path.Combine(Cache, "backup-" + Guid.NewGuid().ToString("N"));
         // Every file is checked before any is touched, so a missing staged file fails without
         // modifying the install.
-        foreach(var file in m.Files) if(!Matches(SafePath(targetRoot, file.Path), file) && !Matches(SafePath(stage, file.Path), file)) throw new InvalidDataException("Incomplete update");
-        foreach(var file in m.Files) {
+        foreach(var file in manifest.Files) if(!Matches(SafePath(targetRoot, file.Path), file) && !Matches(SafePath(stage, file.Path), file)) throw new InvalidDataException("Incomplete update");
+        foreach(var file in manifest.Files) {
           var target = SafePath(targetRoot, file.Path);
           if(Matches(target, file)) continue;
           string? previous = null;
