@@ -90,8 +90,7 @@ public sealed class MessengerApiClient
         {
             // The raw body is put into the exception message because the view model shows
             // Exception.Message in its dialog.
-            var status = (int)response.StatusCode; var raw = await response.Content.ReadAsStringAsync(ct);
-            throw new HttpRequestException($"Сервер вернул {status}: {raw}");
+            throw new HttpRequestException($"Сервер вернул {(int)response.StatusCode}: {await response.Content.ReadAsStringAsync(ct)}");
         }
         return await response.Content.ReadFromJsonAsync<T>(ct)
             ?? throw new HttpRequestException("Сервер вернул пустой ответ.");
